@@ -1,0 +1,9 @@
+using System;
+
+namespace ActiveRoute
+{
+    internal class LineAddedEventArgs : EventArgs
+    {
+        public string Line { get; set; }
+    }
+}
