@@ -235,7 +235,7 @@ namespace ActiveRoute
                 string line = this[i].Trim();
                 if (line.StartsWith(param))
                 {
-                    value = line.Substring(param.Length + 1, line.Length - param.Length - 1).Trim();
+                    value = line.Substring(param.Length).Trim();
                     if (remove)
                     {
                         this.RemoveAt(i);

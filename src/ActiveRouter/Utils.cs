@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace ActiveRoute
 {
-    class Utils
+    static partial class Utils
     {
         static string _stopRequestFileName = null;
         static public string AbortRequestFilename {
@@ -22,11 +22,6 @@ namespace ActiveRoute
             var platform = System.Environment.OSVersion.Platform;
             return Environment.UserInteractive &&
                 (platform == PlatformID.Win32NT || platform == PlatformID.Win32Windows);
-        }
-
-        internal static bool IsAbortRequested()
-        {
-            return File.Exists(AbortRequestFilename);
         }
     }
 }

@@ -10,7 +10,7 @@ using System.Windows.Forms;
 
 namespace ActiveRoute
 {
-    static class Utils
+    static partial class Utils
     {
         public const int InternalUnits = 10000;
         public const int k1Mil = 10000;
@@ -41,7 +41,7 @@ namespace ActiveRoute
         internal static bool TryGetMessageManager(out IDXPMessagesManager messageManager)
         {
             messageManager = null;
-            var workSpace = GlobalVars.DXPWorkSpace;
+            var workSpace = DXP.GlobalVars.DXPWorkSpace;
             if (workSpace == null) return false;
             messageManager = workSpace.DM_MessagesManager();
             return messageManager != null;

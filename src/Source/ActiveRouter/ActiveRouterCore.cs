@@ -67,6 +67,12 @@ namespace ActiveRoute
 
         internal AutoRouterTimings Timings { get { return timings; } }
 
+        static ActiveRouterCore()
+        {
+            ConnectionFilterObjSet = new TObjectSet { TObjectId.eConnectionObject };
+            GroupFilterObjSet = new TObjectSet { TObjectId.ePadObject, TObjectId.eRegionObject };
+        }
+
         public ActiveRouterCore(IServerDocument argPcbDoc, List<IPCB_Primitive> argPrimitives, List<uint> argLayers)
         {
             pcbDoc = argPcbDoc;
@@ -425,6 +431,8 @@ namespace ActiveRoute
                         
                         if (readTask.Status != TaskStatus.RanToCompletion)
                             return;
+                        if (readTask.Result > 0)
+                            nt.Add(ch[0]);
                     }
 
 
@@ -852,6 +860,16 @@ namespace ActiveRoute
             }
 
             return results.ToList();
+        }
+
+        private CoordRect GetRouteBounds(List<IPCB_Net> nets)
+        {
+            CoordRect bounds = new CoordRect();
+            foreach (IPCB_Net net in nets)
+            {
+                bounds.Union(net.GetState_BoundingRectangle());
+            }
+            return bounds;
         }
 
         private int GetFromToCount(IPCB_Board board)
