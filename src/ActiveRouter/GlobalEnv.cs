@@ -15,7 +15,7 @@ namespace ActiveRoute
             get
             {
                 if (string.IsNullOrEmpty(_toolPath)) {
-                    _toolPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase).Replace("file:\\", "").Replace("file:/", "");
+                    _toolPath = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
                 }
                 return _toolPath;
             }
