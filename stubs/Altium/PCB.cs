@@ -8,7 +8,7 @@ namespace PCB
 {
     public enum TObjectId
     {
-        eNoObject, eNetObject, ePadObject, eTrackObject, eConnectionObject, eComponentObject, ePolyObject,
+        eNetObject, ePadObject, eTrackObject, eConnectionObject, eComponentObject, ePolyObject,
         eRegionObject, eSplitPlaneObject, eDifferentialPairObject, eFromToObject
     }
 

@@ -1,7 +1,6 @@
 /* Stand-in for the three Windows user32.dll calls of ActiveRoute's Utils, over X11 (display of DISPLAY). */
 #include <string.h>
 #include <X11/Xlib.h>
-#include <X11/Xutil.h>
 #include <X11/keysym.h>
 
 /* 0x8000 while the key (only Escape, 0x1B, is known) is down, else 0 */
