@@ -18,7 +18,7 @@ namespace ActiveRoute
         private const string PreProcessPrefix = "PREPROCESS|";
         private const string PreProcessMessage = "Processing board...";
         private const string InfoPrefix = "<INFO>";
-        private const string ConflictsPefix = "Conflicts";
+        private const string ConflictsPrefix = "Conflicts";
         private const string PassStartPrefix = "PASS ";
         private const string CompletionRatePrefix = "Completion rate:";
         private const string PostProcessPrefix = "Post-processing";
@@ -169,7 +169,7 @@ namespace ActiveRoute
                 DXP.Utils.PercentUpdateByNumber(nDelta);
         }
 
-        string CorrrectName(string sourceName)
+        string CorrectName(string sourceName)
         {
             return Regex.Replace(sourceName, "[^0-9a-zA-Z]+", "_");
         }
@@ -211,7 +211,7 @@ namespace ActiveRoute
             string tmpFolder = Path.GetTempPath();
             string fileName = pcbDoc.GetFileName();
             projectDirectory = Path.GetDirectoryName(fileName);
-            internalProjectName = CorrrectName(Path.GetFileNameWithoutExtension(fileName));
+            internalProjectName = CorrectName(Path.GetFileNameWithoutExtension(fileName));
             sessionDir = Path.Combine(tmpFolder, string.Format("AR_{0}_{1}", Path.GetFileName(projectDirectory), internalProjectName));
 
             // create temp project dir
@@ -506,13 +506,13 @@ namespace ActiveRoute
 
             if (infoString.StartsWith(PassStartPrefix))
             {
-                HandlePassStartMesssage(infoString);
+                HandlePassStartMessage(infoString);
             }
             else if (infoString.StartsWith(CompletionRatePrefix))
             {
                 HandleCompletionRateMessage(infoString);
             }
-            else if (infoString.Contains(ConflictsPefix))
+            else if (infoString.Contains(ConflictsPrefix))
             {
                 statusMessage += infoString;
             }
@@ -536,7 +536,7 @@ namespace ActiveRoute
                 SetProgressBarPosition(++routingPercent);
         }
 
-        private void HandlePassStartMesssage(string infoString)
+        private void HandlePassStartMessage(string infoString)
         {
             statusMessage = string.IsNullOrEmpty(statusMessage) ? infoString : statusMessage + " - " + infoString;
             SetRoutingStatusMessage(statusMessage);
