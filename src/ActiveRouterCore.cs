@@ -29,8 +29,8 @@ namespace ActiveRoute
         private const string ROUTER_DLL_FILENAME = "ActiveRoute.dll";
         private const string ROUTER_SCMD_FILENAME = "ActiveRoute.scmd";
         private const string ROUTER_GUIDE_FILENAME = "RouteGuide.txt";
-        private const string MSVCR1_FILENAME = "msvcp100.dll";
-        private const string MSVCR2_FILENAME = "msvcr100.dll";
+        private const string MSVCP_FILENAME = "msvcp100.dll";
+        private const string MSVCR_FILENAME = "msvcr100.dll";
         private const string AR_DEBUG_MODE_VAR = "AR_DEBUG";
         private const int MaxRoutingPercent = 80;
 
@@ -242,11 +242,11 @@ namespace ActiveRoute
                 Utils.CopyFile(ROUTER_EXE_FILENAME, sourcePath, sessionDir);
                 Utils.CopyFile(ROUTER_DLL_FILENAME, sourcePath, sessionDir);
 
-                if (File.Exists(Path.Combine(sourcePath, MSVCR1_FILENAME)) &&
-                    File.Exists(Path.Combine(sourcePath, MSVCR2_FILENAME)))
+                if (File.Exists(Path.Combine(sourcePath, MSVCP_FILENAME)) &&
+                    File.Exists(Path.Combine(sourcePath, MSVCR_FILENAME)))
                 {
-                    Utils.CopyFile(MSVCR1_FILENAME, sourcePath, sessionDir);
-                    Utils.CopyFile(MSVCR2_FILENAME, sourcePath, sessionDir);
+                    Utils.CopyFile(MSVCP_FILENAME, sourcePath, sessionDir);
+                    Utils.CopyFile(MSVCR_FILENAME, sourcePath, sessionDir);
                 }
 
                 // if a route guide file was generated before, delete it so that the route guide is fresh
@@ -841,13 +841,13 @@ namespace ActiveRoute
             HashSet<IPCB_Net> results = new HashSet<IPCB_Net>();
 
             // if route guide exists, regard it as a selection
-            List<string> fromPins;
-            List<string> toPins;
+            List<string> lines;
+            List<string> netNames;
 
-            if (Utils.ReadRouteGuide(routeGuideFilePath, out fromPins, out toPins))
+            if (Utils.ReadRouteGuide(routeGuideFilePath, out lines, out netNames))
             {
                 hasRouteGuide = true;
-                RetrieveNetsFromName(board, toPins, results);
+                RetrieveNetsFromName(board, netNames, results);
             }
 
             // if nothing was found above, fall back to the selection
