@@ -12,7 +12,7 @@ namespace ActiveRoute {
 		volatile bool isAborted;
 		volatile bool requestStop;
 
-		internal static AbortWorker Start(System.Diagnostics.Process proc) {
+		internal static AbortWorker Start(Process proc) {
 			var aw = new AbortWorker();
 
 			Thread thread = new Thread(aw.ProcessAbort);

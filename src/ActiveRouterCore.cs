@@ -487,7 +487,7 @@ namespace ActiveRoute
             else
             {
                 int completed = totalFromtosCount - GetFromToCount(board) - (hasRouteGuide ? selectionCount : 0);
-                activeRouteLog.Add(string.Format("Completion {0:0.0}% / Selected {1} / Routed {2} / Failed {3}", (double)completed / (double)selectionCount * 100, selectionCount, completed, selectionCount - completed));
+                activeRouteLog.Add(string.Format("Completion {0:0.0}% / Selected {1} / Routed {2} / Failed {3}", (double)completed / selectionCount * 100, selectionCount, completed, selectionCount - completed));
             }
         }
 
@@ -680,8 +680,7 @@ namespace ActiveRoute
 
                 for (int i = 0; i < nets.Count; ++i)
                 {
-                    string line = string.Format("{0}|{1}|{2}", nets[i], fromPins[i], toPins[i]);
-                    lines.Add(line);
+                    lines.Add(string.Format("{0}|{1}|{2}", nets[i], fromPins[i], toPins[i]));
                 }
                 File.WriteAllLines(filePath, lines);
 

@@ -37,14 +37,14 @@ namespace ActiveRoute
                 scmdEngine.AppendLine($"openfile {inputFileName}");
                 scmdEngine.AppendLine();
                 //General settings
-                scmdEngine.AppendLine($"protect net");
+                scmdEngine.AppendLine("protect net");
                 scmdEngine.AppendLine("set via_grid off");
                 scmdEngine.AppendLine("set noViaRouteType on");
                 scmdEngine.AppendLine("disable escape_from_rectangle_pin");
                 scmdEngine.AppendLine($"{SET_ROUTE_PASS_COMMAND} {DEFAULT_ROUTE_PASS_COUNT}");
                 scmdEngine.AppendLine();
                 //Configure layers
-                scmdEngine.AppendLine($"set route_type all off");
+                scmdEngine.AppendLine("set route_type all off");
                 foreach (string layerName in layerNames)
                 {
                     scmdEngine.AppendLine($"set route_type {layerName} none");
@@ -150,7 +150,6 @@ namespace ActiveRoute
                 iObject = iter.NextPCBObject();
             }
             board.BoardIterator_Destroy(ref iter);
-            yield break;
         }
 
         void HandleIgnoreNets(ScmdTemplate templateCommands, List<IPCB_Net> netList, IPCB_Board board, List<string> routeLog)

@@ -19,7 +19,7 @@ namespace ActiveRoute
 
         internal static bool IsGuiAndAvailable()
         {
-            var platform = System.Environment.OSVersion.Platform;
+            var platform = Environment.OSVersion.Platform;
             return Environment.UserInteractive &&
                 (platform == PlatformID.Win32NT || platform == PlatformID.Win32Windows);
         }
